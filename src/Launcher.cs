@@ -26,8 +26,10 @@ namespace LearningTools {
 
     static class Launcher {
         public const string MyVersion = "1.0.0";
-        public const string ManifestUrl = "https://quaratia.com/downloads/learning-tools-apps.json";
-        public const string Site = "https://quaratia.com";
+        // LEARNING_TOOLS_SITE points the launcher at another download site. Site is declared
+        // first, because static fields are initialised in the order they are written.
+        public static readonly string Site = Environment.GetEnvironmentVariable("LEARNING_TOOLS_SITE") ?? "https://quaratia.com";
+        public static readonly string ManifestUrl = Site + "/downloads/learning-tools-apps.json";
 
         [STAThread]
         static int Main(string[] args) {
@@ -74,12 +76,12 @@ namespace LearningTools {
             // earlier download is still there.
             if (File.Exists(file)) File.Replace(file + ".part", file, null); else File.Move(file + ".part", file);
             string got = Sha256Of(file);
-            // The comparison is case-sensitive, and Sha256Of returns lowercase hex, so the
-            // published hash must be lowercase to match.
-            Console.WriteLine("{0} {1} bytes, sha256 {2}, published {3}: {4}", Path.GetFileName(file), new FileInfo(file).Length, got, a.Sha256, got == a.Sha256 ? "MATCH" : "MISMATCH");
+            // The comparison ignores case, so a published hash in upper-case hex matches too.
+            bool match = got.Equals(a.Sha256, StringComparison.OrdinalIgnoreCase);
+            Console.WriteLine("{0} {1} bytes, sha256 {2}, published {3}: {4}", Path.GetFileName(file), new FileInfo(file).Length, got, a.Sha256, match ? "MATCH" : "MISMATCH");
             // Exit code 0 means the hashes match and 1 means they do not. Any exception thrown
             // here reaches Main, which returns 3. An unknown id returns 2.
-            return got == a.Sha256 ? 0 : 1;
+            return match ? 0 : 1;
         }
 
         /// <summary>

@@ -244,7 +244,7 @@ namespace LearningTools
             bar.Style = ProgressBarStyle.Marquee;
             try
             {
-                string raw = await Task.Run(() => Launcher.DownloadString("https://tools.example/downloads/learning-tools-apps.json"));
+                string raw = await Task.Run(() => Launcher.DownloadString(Launcher.ManifestUrl));
                 var m = Launcher.ParseManifest(raw);
                 // The launcher's own entry rides along in the list; it is not an app to install
                 apps = m.Where(x => x.Id != "launcher").ToList();
@@ -287,7 +287,7 @@ namespace LearningTools
             SetBusy(true, "Downloading " + a.Name + " " + a.Version + " ...");
             try
             {
-                string url  = a.Url.StartsWith("http") ? a.Url : ("https://tools.example" + a.Url);
+                string url  = a.Url.StartsWith("http") ? a.Url : (Launcher.Site + a.Url);
                 string file = Path.Combine(Launcher.WorkDir(), Path.GetFileName(new Uri(url).AbsolutePath));
 
                 // Reuse an identical copy already downloaded?
@@ -375,7 +375,7 @@ namespace LearningTools
 
         private void OpenUrl(string u)
         {
-            try { Process.Start(new ProcessStartInfo(u.StartsWith("http") ? u : ("https://tools.example" + u)) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(u.StartsWith("http") ? u : (Launcher.Site + u)) { UseShellExecute = true }); }
             catch { }
         }
     }
