@@ -12,9 +12,9 @@ using Xunit;
 namespace LearningTools {
     public class WindowTests : InProcess {
         static T Get<T>(MainForm f, string field) { return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
-        static string Row(MainForm f, string name) { return string.Join("|", Get<ListView>(f, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text)); }
+        static ListViewItem Item(MainForm f, string name) { return Get<ListView>(f, "list").Items.Cast<ListViewItem>().First(i => i.Text == name); }
+        static string Row(MainForm f, string name) { return string.Join("|", Item(f, name).SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text)); }
         static string Status(MainForm f) { return Get<Label>(f, "status").Text; }
-        static void Select(MainForm f, string name) { Get<ListView>(f, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).Selected = true; }
 
         /// <summary>Shows the window as Main does, runs the script once it is shown, then closes it.</summary>
         static void Show(Func<MainForm, Task> script) {
@@ -70,6 +70,11 @@ namespace LearningTools {
                     Assert.Equal("HandNotes|1.0.0|2.0.0|Update available|Program Files", Row(f, "HandNotes"));
                     Assert.Equal("CaptureDesk||2.0.0|Not installed|", Row(f, "CaptureDesk"));
                     Assert.Contains("1 update is available.  A newer Learning Tools Launcher (1.1.0) is on the download page.", Status(f));
+                    // A site that doesn't serve the manifest is reported.
+                    byte[] manifest = Files["/downloads/learning-tools-apps.json"];
+                    Files.Remove("/downloads/learning-tools-apps.json");
+                    try { await Click(f, "btnCheck"); } finally { Files["/downloads/learning-tools-apps.json"] = manifest; }
+                    Assert.StartsWith("Could not get the app list: ", Status(f));
                 });
             } finally { Help.Remove(RegistryHive.LocalMachine, "HandNotes"); }
         }
@@ -83,7 +88,7 @@ namespace LearningTools {
                 Show(async f => {
                     await Click(f, "btnCheck");
                     foreach (string name in new[] { "CaptureDesk", "StudioConverter" }) {
-                        Select(f, name);
+                        Item(f, name).Selected = true;
                         Assert.Equal(new[] { "Install " + name }, await Click(f, "btnInstall"));
                         Assert.Equal(name + " 2.0.0 is installed.", Status(f));
                         Assert.Equal(name + "|2.0.0|2.0.0|Up to date|Program Files", Row(f, name));
@@ -91,7 +96,7 @@ namespace LearningTools {
                     // A download that doesn't match its published SHA-256 is not run.
                     File.Delete(Path.Combine(Launcher.WorkDir(), Uri.EscapeDataString(Path.GetFileName(tampered))));
                     Files[tampered] = new byte[good.Length];
-                    Select(f, "MetaClean");
+                    Item(f, "MetaClean").Selected = true;
                     await Click(f, "btnInstall");
                     Assert.Equal("MetaClean: the download does not match its published SHA-256, so it was not run. Try again later.", Status(f));
                     Assert.False(Help.Registered(keys[2]));
@@ -112,7 +117,7 @@ namespace LearningTools {
                     Assert.Equal("HandNotes 2.0.0 is installed.", Status(f));
                     Assert.False(Get<Button>(f, "btnUpdateAll").Enabled);
 
-                    Select(f, "HandNotes");
+                    Item(f, "HandNotes").Selected = true;
                     Assert.Equal(new[] { "Uninstall HandNotes" }, await Click(f, "btnUninstall"));
                     Assert.StartsWith("Started the HandNotes uninstaller.", Status(f));
                     for (int i = 0; i < 200 && Help.Registered("HandNotes"); i++) await Task.Delay(50);
