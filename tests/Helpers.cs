@@ -28,7 +28,7 @@ namespace LearningTools {
 
         /// <summary>Runs the launcher as a user runs it, pointed at the site, and returns what it printed.</summary>
         public static string Run(string site, out int code, string args) {
-            var i = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LearningTools.exe") + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
+            var i = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(Help).Assembly.Location), "LearningTools.exe") + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             i.EnvironmentVariables["LEARNING_TOOLS_SITE"] = site;
             using (Process p = Process.Start(i)) { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); code = p.ExitCode; return output; }
         }

@@ -26,7 +26,7 @@ namespace LearningTools {
         /// The files by URL path. The sha256 and size of each download are computed from its bytes.
         /// </summary>
         public static Dictionary<string, byte[]> Files() {
-            byte[] setup = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"));
+            byte[] setup = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Site).Assembly.Location), "Setup.exe"));
             var files = new Dictionary<string, byte[]>();
             var apps = new List<object> { new Dictionary<string, object> { { "id", "launcher" }, { "name", "Learning Tools Launcher" }, { "version", "1.1.0" } } };
             foreach (AppInfo a in Catalog.Builtin()) {
