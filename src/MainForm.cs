@@ -37,6 +37,7 @@ namespace LearningTools
         private ProgressBar bar;
         private Button btnCheck, btnInstall, btnUpdateAll, btnOpen, btnUninstall, btnWeb, btnPage;
         private bool busy;
+        private readonly Font statusFont = new Font("Segoe UI Semibold", 10f);   // one font for the Status column of every row
 
         public MainForm()
         {
@@ -50,7 +51,7 @@ namespace LearningTools
             var title = new Label { Text = "Learning Tools Launcher", Font = new Font("Georgia", 20f), ForeColor = Ink, AutoSize = true, Location = new Point(20, 10) };
             headerSub = new Label { Text = "Install, update and open the Learning Tools apps on this computer.", ForeColor = Muted, AutoSize = true, Location = new Point(23, 46) };
             header.Controls.Add(title); header.Controls.Add(headerSub);
-            header.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Line), 0, header.Height - 1, header.Width, header.Height - 1);
+            header.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1); };
 
             // action bar
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54, Padding = new Padding(18, 10, 18, 6), BackColor = Bg, WrapContents = false };
@@ -77,7 +78,7 @@ namespace LearningTools
 
             // details panel on the right
             var side = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = Panel, Padding = new Padding(18, 16, 18, 16) };
-            side.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Line), 0, 0, 0, side.Height);
+            side.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, 0, side.Height); };
             detailTitle = new Label { Dock = DockStyle.Top, Height = 34, Font = new Font("Segoe UI Semibold", 13f), ForeColor = Accent, Text = "Pick an app" };
             detailText  = new Label { Dock = DockStyle.Top, Height = 150, ForeColor = Ink, Text =
                 "Select an app in the list to install, update, open or uninstall it.\n\nPress Check for updates to get the latest versions from tools.example. Nothing is checked or downloaded until you press it." };
@@ -105,7 +106,7 @@ namespace LearningTools
                 Text = "© " + System.DateTime.Now.Year + " Alex Sample / Sharing and reposting permitted if the document remains unaltered and attribution is retained. Commercial use requires written permission."
             };
             foot.Controls.Add(copyright);
-            foot.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Line), 0, 0, foot.Width, 0);
+            foot.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, foot.Width, 0); };
 
             // z-order: dock fill first, then the edges
             Controls.Add(center); Controls.Add(side); Controls.Add(toolbar); Controls.Add(foot); Controls.Add(header);
@@ -186,7 +187,7 @@ namespace LearningTools
                 item.Tag = a;
                 item.UseItemStyleForSubItems = false;
                 item.SubItems[3].ForeColor = a.HasUpdate ? Warn : (a.IsInstalled && online ? Ok : Muted);
-                item.SubItems[3].Font = new Font("Segoe UI Semibold", 10f);
+                item.SubItems[3].Font = statusFont;
                 list.Items.Add(item);
                 if (a.Id == keep) item.Selected = true;
             }
@@ -315,7 +316,7 @@ namespace LearningTools
                 bar.Style = ProgressBarStyle.Continuous;
 
                 RefreshInstalled();
-                if (code != 0 && !a.IsInstalled)
+                if (code != 0 && (!a.IsInstalled || a.HasUpdate))
                 { status.Text = a.Name + ": the installer stopped (code " + code + "). Nothing was removed."; return false; }
                 status.Text = a.IsInstalled ? (a.Name + " " + a.InstalledVersion + " is installed.")
                                             : (a.Name + ": the installer finished, but Windows does not list the app yet.");
@@ -353,6 +354,7 @@ namespace LearningTools
                 if (lnk != null)                                Process.Start(new ProcessStartInfo(lnk) { UseShellExecute = true });
                 else if (!String.IsNullOrEmpty(a.InstallLocation) && Directory.Exists(a.InstallLocation))
                                                                 Process.Start(new ProcessStartInfo(a.InstallLocation) { UseShellExecute = true });
+                else                                            throw new Exception("no Start menu shortcut or install folder was found.");
                 status.Text = "Opened " + a.Name + ".";
             }
             catch (Exception ex) { status.Text = "Could not open " + a.Name + ": " + ex.Message; }
