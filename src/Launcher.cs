@@ -174,7 +174,7 @@ namespace LearningTools {
                             if (string.IsNullOrEmpty(ver)) continue;
                             a.InstalledVersion = ver;
                             a.InstallLocation = k.GetValue("InstallLocation") as string;
-                            a.UninstallString = ((k.GetValue("QuietUninstallString") as string) != null) ? (k.GetValue("QuietUninstallString") as string) : (k.GetValue("UninstallString") as string);
+                            a.UninstallString = (k.GetValue("QuietUninstallString") as string) ?? (k.GetValue("UninstallString") as string);
                             // RegPath holds text for display, not a registry path.
                             a.RegPath = v.Hive == RegistryHive.CurrentUser ? "your user folder" : "Program Files";
                             return;

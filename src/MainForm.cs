@@ -38,6 +38,7 @@ namespace LearningTools
         private Button btnCheck, btnInstall, btnUpdateAll, btnOpen, btnUninstall, btnWeb, btnPage;
         private bool busy;
         private readonly Font statusFont = new Font("Segoe UI Semibold", 10f);   // one font for the Status column of every row
+        private readonly Pen linePen = new Pen(Line);   // one pen for the panels' edge lines
 
         public MainForm()
         {
@@ -51,7 +52,7 @@ namespace LearningTools
             var title = new Label { Text = "Learning Tools Launcher", Font = new Font("Georgia", 20f), ForeColor = Ink, AutoSize = true, Location = new Point(20, 10) };
             headerSub = new Label { Text = "Install, update and open the Learning Tools apps on this computer.", ForeColor = Muted, AutoSize = true, Location = new Point(23, 46) };
             header.Controls.Add(title); header.Controls.Add(headerSub);
-            header.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1); };
+            header.Paint += (s, e) => e.Graphics.DrawLine(linePen, 0, header.Height - 1, header.Width, header.Height - 1);
 
             // action bar
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54, Padding = new Padding(18, 10, 18, 6), BackColor = Bg, WrapContents = false };
@@ -78,7 +79,7 @@ namespace LearningTools
 
             // details panel on the right
             var side = new Panel { Dock = DockStyle.Right, Width = 300, BackColor = Panel, Padding = new Padding(18, 16, 18, 16) };
-            side.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, 0, side.Height); };
+            side.Paint += (s, e) => e.Graphics.DrawLine(linePen, 0, 0, 0, side.Height);
             detailTitle = new Label { Dock = DockStyle.Top, Height = 34, Font = new Font("Segoe UI Semibold", 13f), ForeColor = Accent, Text = "Pick an app" };
             detailText  = new Label { Dock = DockStyle.Top, Height = 150, ForeColor = Ink, Text =
                 "Select an app in the list to install, update, open or uninstall it.\n\nPress Check for updates to get the latest versions from tools.example. Nothing is checked or downloaded until you press it." };
@@ -106,7 +107,7 @@ namespace LearningTools
                 Text = "© " + System.DateTime.Now.Year + " Alex Sample / Sharing and reposting permitted if the document remains unaltered and attribution is retained. Commercial use requires written permission."
             };
             foot.Controls.Add(copyright);
-            foot.Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, foot.Width, 0); };
+            foot.Paint += (s, e) => e.Graphics.DrawLine(linePen, 0, 0, foot.Width, 0);
 
             // z-order: dock fill first, then the edges
             Controls.Add(center); Controls.Add(side); Controls.Add(toolbar); Controls.Add(foot); Controls.Add(header);
