@@ -15,7 +15,7 @@ namespace LearningTools {
         public long Size;
         public List<string> RegKeys = new List<string>();
         public List<string> Shortcuts = new List<string>();
-        public string InstalledVersion, InstallLocation, UninstallString, RegPath;
+        public string InstalledVersion, InstallLocation, UninstallString, InstalledIn;
         public bool IsInstalled { get { return !string.IsNullOrEmpty(InstalledVersion); } }
         /// <summary>
         /// An update is reported only when the app is installed, a catalog version is known and
@@ -158,7 +158,7 @@ namespace LearningTools {
         public static void Detect(AppInfo a) {
             // All detected fields are cleared first, so an app that was uninstalled since the last
             // call reads as not installed.
-            a.InstalledVersion = a.InstallLocation = a.UninstallString = a.RegPath = null;
+            a.InstalledVersion = a.InstallLocation = a.UninstallString = a.InstalledIn = null;
             // The 64-bit machine view is searched first, then the 32-bit machine view, then the
             // current user's 64-bit view, and the first key with a non-empty DisplayVersion wins.
             var views = new[] { new { Hive = RegistryHive.LocalMachine, View = RegistryView.Registry64 }, new { Hive = RegistryHive.LocalMachine, View = RegistryView.Registry32 }, new { Hive = RegistryHive.CurrentUser, View = RegistryView.Registry64 } };
@@ -175,8 +175,7 @@ namespace LearningTools {
                             a.InstalledVersion = ver;
                             a.InstallLocation = k.GetValue("InstallLocation") as string;
                             a.UninstallString = (k.GetValue("QuietUninstallString") as string) ?? (k.GetValue("UninstallString") as string);
-                            // RegPath holds text for display, not a registry path.
-                            a.RegPath = v.Hive == RegistryHive.CurrentUser ? "your user folder" : "Program Files";
+                            a.InstalledIn = v.Hive == RegistryHive.CurrentUser ? "your user folder" : "Program Files";
                             return;
                         }
                     } catch { }

@@ -183,7 +183,7 @@ namespace LearningTools
                     a.InstalledVersion ?? "",
                     a.Version ?? (online ? "" : "press Check"),
                     st,
-                    a.RegPath ?? ""
+                    a.InstalledIn ?? ""
                 });
                 item.Tag = a;
                 item.UseItemStyleForSubItems = false;
@@ -209,10 +209,10 @@ namespace LearningTools
             detailTitle.Text = a.Name;
             var lines = new List<string>();
             lines.Add(a.Description ?? ""); lines.Add("");
-            lines.Add(a.IsInstalled ? ("Installed: version " + a.InstalledVersion + " (" + a.RegPath + ")")
+            lines.Add(a.IsInstalled ? ("Installed: version " + a.InstalledVersion + " (" + a.InstalledIn + ")")
                                     : "Not installed on this computer.");
             lines.Add(online ? ("Latest: version " + (a.Version ?? "?")) : "Latest: press Check for updates.");
-            if (a.IsInstalled && a.RegPath == "your user folder")
+            if (a.IsInstalled && a.InstalledIn == "your user folder")
                 lines.Add("\nThis is an older per-user copy. Installing puts the current version into Program Files.");
             if (online && a.Size > 0) lines.Add("Download: " + (a.Size / 1048576.0).ToString("0.0") + " MB");
             detailText.Text = String.Join("\n", lines);

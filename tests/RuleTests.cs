@@ -32,13 +32,13 @@ namespace LearningTools {
             Help.Register(RegistryHive.LocalMachine, "LearningToolsTestB", "2.0", "uninstall.exe");
             try {
                 Launcher.Detect(a);
-                Assert.Equal("2.0", a.InstalledVersion); Assert.Equal("Program Files", a.RegPath); Assert.Equal("uninstall.exe", a.UninstallString);
+                Assert.Equal("2.0", a.InstalledVersion); Assert.Equal("Program Files", a.InstalledIn); Assert.Equal("uninstall.exe", a.UninstallString);
                 Help.Register(RegistryHive.LocalMachine, "LearningToolsTestB", "");
                 Launcher.Detect(a);
-                Assert.Equal("1.0", a.InstalledVersion); Assert.Equal("your user folder", a.RegPath); Assert.Equal("/opt/LearningToolsTestA", a.InstallLocation);
+                Assert.Equal("1.0", a.InstalledVersion); Assert.Equal("your user folder", a.InstalledIn); Assert.Equal("/opt/LearningToolsTestA", a.InstallLocation);
                 Help.Remove(RegistryHive.CurrentUser, "LearningToolsTestA");
                 Launcher.Detect(a);
-                Assert.False(a.IsInstalled); Assert.Null(a.RegPath); Assert.Null(a.InstallLocation);
+                Assert.False(a.IsInstalled); Assert.Null(a.InstalledIn); Assert.Null(a.InstallLocation);
             } finally { Help.Remove(RegistryHive.CurrentUser, "LearningToolsTestA"); Help.Remove(RegistryHive.LocalMachine, "LearningToolsTestB"); }
         }
 
