@@ -33,7 +33,7 @@ namespace LearningTools {
 
         [STAThread]
         static int Main(string[] args) {
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 0x3000); // TLS 1.2 + 1.3 when Windows offers it
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; // TLS 1.2 + 1.3 when Windows offers it
             try {
                 // "--list" prints detection results for the built-in catalog, or for the online
                 // manifest when "--online" follows.
