@@ -257,7 +257,7 @@ namespace LearningTools
                 int newer = apps.Count(x => x.HasUpdate);
                 status.Text = "Checked " + DateTime.Now.ToString("h:mm tt") + ". " +
                     (newer == 0 ? "Everything installed is up to date." : newer + (newer == 1 ? " update is" : " updates are") + " available.") +
-                    (self != null && Launcher.Compare(self.Version, "1.0.0") > 0 ? "  A newer Learning Tools Launcher (" + self.Version + ") is on the download page." : "");
+                    (self != null && Launcher.Compare(self.Version, Launcher.MyVersion) > 0 ? "  A newer Learning Tools Launcher (" + self.Version + ") is on the download page." : "");
             }
             catch (Exception ex)
             {
