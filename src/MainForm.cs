@@ -104,7 +104,7 @@ namespace LearningTools
             {
                 Dock = DockStyle.Bottom, Height = 16,
                 ForeColor = Color.FromArgb(128, 132, 138), Font = new Font("Segoe UI", 7.5f),
-                Text = "© " + System.DateTime.Now.Year + " Alex Sample / Sharing and reposting permitted if the document remains unaltered and attribution is retained. Commercial use requires written permission."
+                Text = "© " + DateTime.Now.Year + " Alex Sample / Sharing and reposting permitted if the document remains unaltered and attribution is retained. Commercial use requires written permission."
             };
             foot.Controls.Add(copyright);
             foot.Paint += (s, e) => e.Graphics.DrawLine(linePen, 0, 0, foot.Width, 0);
